@@ -2,7 +2,6 @@ using System;
 
 using SolreNia;
 using VideoOS.Platform;
-using VideoOS.Platform.Proxy.ConfigAPI;
 
 namespace SolreNia
 {

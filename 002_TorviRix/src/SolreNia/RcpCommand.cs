@@ -1,8 +1,6 @@
 using System;
 using System.Collections;
 using VideoOS.Platform;
-using VideoOS.Platform.Messaging;
-using VideoOS.Platform.SDK.Windows.Config;
 
 
 

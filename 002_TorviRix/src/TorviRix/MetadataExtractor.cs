@@ -6,7 +6,6 @@ using System.Xml.Serialization;
 
 
 
-using VideoOS.Platform.Messaging;
 
 using VideoOS.Platform;
 

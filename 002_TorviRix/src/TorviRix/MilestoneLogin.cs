@@ -7,7 +7,6 @@ using IPPSharpHelpers;
 using VideoOS.Platform.License;
 using System.Diagnostics;
 using VideoOS.Platform.SDK.Platform;
-using VideoOS.Platform.Messaging;
 
 
 
