@@ -218,9 +218,9 @@ namespace FSS
 
         public void Disconnect()
         {
-            // Cancel waits for each server reply while m_jobs is being enumerated; if a Finished
-            // notification arrives and Done removes an entry meanwhile, the enumeration throws.
-            foreach (KeyValuePair<ulong,Search> job in m_jobs)
+            // Cancel waits for each server reply; a Finished notification may make Done remove an
+            // entry meanwhile, so the jobs are enumerated from a copy.
+            foreach (KeyValuePair<ulong,Search> job in m_jobs.ToList())
             {
                 job.Value.Cancel();
             }
