@@ -9,7 +9,7 @@ using VideoOS.Platform.UI.Controls;
 
 namespace RenviLor
 {
-    public class FSA_PluginDefinition : PluginDefinition
+    public partial class FSA_PluginDefinition : PluginDefinition
     {
         internal static Guid RenviLorSettingsPanel = new Guid("a315a7d5-be50-45c3-b21b-0119996cd397");
         internal static Guid RenviLorSettingsKind = new Guid("7E29BB10-0947-4856-9448-C79A3A4680EC");
@@ -46,7 +46,7 @@ namespace RenviLor
 
         public override System.Drawing.Image Icon
         {
-            get { return Ixdalin_MIP_CommonLib.Properties.Resources.Ixdalin_TopNode_Single; }
+            get { return TorviRix.Properties.Resources.Ixdalin_TopNode_Single; }
         }
 
         /// <summary>
@@ -65,35 +65,6 @@ namespace RenviLor
             {
                 return _searchAgendPlugins;
             }
-        }
-
-        /// <summary>
-        /// Settings panel and search agent are only created inside the Smart Client; elsewhere both
-        /// collections stay empty.
-        /// </summary>
-        public override void Init()
-        {
-            if (EnvironmentManager.Instance.EnvironmentType == EnvironmentType.SmartClient)
-            {
-                EnvironmentManager.Instance.Log(false, StaticName + ": Main", "\n\n>>>>>>>>>>>>>>> Initializing Plugin: " + Name + " - " + VersionString);
-                _settingsPanelPlugins.Add(new Client.RenviLorSettingsPanelPlugin());
-                // The search agent is handed the settings panel added just above, so the panel
-                // must be added first.
-                _searchAgendPlugins.Add(new SearchAgent.FSA_SearchAgentPlugin(_settingsPanelPlugins[0]));
-            }
-        }
-
-        /// <summary>
-        /// Both collections are cleared before the base close, so the platform sees no plugins
-        /// after shutdown.
-        /// </summary>
-        public override void Close()
-        {
-            EnvironmentManager.Instance.Log(false, StaticName + ": Main", "Closing Plugins");
-            _settingsPanelPlugins.Clear();
-            _searchAgendPlugins.Clear();
-            base.Close();
-            EnvironmentManager.Instance.Log(false, StaticName + ": Main", " << Closed Plugins");
         }
 
         public override Collection<VideoOS.Platform.Client.SettingsPanelPlugin> SettingsPanelPlugins

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using VideoOS.Platform;
-using VideoOS.Platform.ConfigurationItems;
 using VideoOS.Platform.Search;
 
 using RenviLor.SearchAgent;

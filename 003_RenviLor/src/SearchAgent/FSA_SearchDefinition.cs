@@ -19,8 +19,6 @@ using VideoOS.Platform.License;
 using VideoOS.Platform.Login;
 using VideoOS.Platform.Search;
 using VideoOS.Platform.Search.Errors;
-using VideoOS.Platform.Search.FilterValues;
-using VideoOS.Platform.Search.Results;
 
 namespace RenviLor.SearchAgent
 {
@@ -332,6 +330,9 @@ namespace RenviLor.SearchAgent
                     {
                         CancelCurrentSearch();
                         UpdateListOfActivateCameras();
+                        // The inline control reads and resets this flag when the filter updates.
+                        if (SearchCriteria.GetFilterValues(IVASearchFilter).FirstOrDefault() is FilterValue_IVA scopeFilter)
+                            scopeFilter.ScopeChanged = true;
                         UpdateInlineFilter();
                     }
                     break;

@@ -4,6 +4,7 @@ namespace RenviLor.SearchUserControl
     using TorviRix;
     using Ixdalin_FS_Components.Core;
     using RenviLor.SearchAgent;
+    using RenviLor.SearchAgent.StatusContainer;
     using ipp_dotnet__vcd_decoder;
     using System;
     using System.Collections.Generic;
@@ -17,7 +18,6 @@ namespace RenviLor.SearchUserControl
     using VideoOS.Platform.Client;
     using VideoOS.Platform.Data;
     using VideoOS.Platform.Search;
-    using VideoOS.Platform.Util;
     #endregion
 
     public partial class FSA_VCDSearchFilterEditControl : SearchFilterEditControl
