@@ -2,7 +2,7 @@
 // JSON-RPC 2.0 over a WebSocket on ws://localhost:PORT. Search.Create starts a search over a recording of the data
 // file, named by the "item" query value of the request's recordingUrl; the search sends Search.Status while its
 // position moves from startTime to endTime, Search.Result for what it finds, then Search.Finished. An IVA search
-// finds the recorded rule events that lie in the range, a Config search the recording's config over the part of
+// finds the recorded rule events that overlap the range, a Config search the recording's config over the part of
 // the range the recording covers. Search.Cancel stops a search, which then finishes.
 // Usage: FssStandIn.exe [port, default 5678] [data file, default recordings.json beside it] [milliseconds a step, default 100]
 using System;
@@ -120,7 +120,7 @@ namespace FssStandIn
                     return;
                 }
                 var events = new Queue<JObject>(((JArray)recording["events"] ?? new JArray()).Cast<JObject>()
-                    .Where(e => Time(e, "startTime") >= start && Time(e, "endTime") <= end)
+                    .Where(e => Time(e, "startTime") <= end && Time(e, "endTime") >= start)
                     .OrderBy(e => Time(e, "startTime")));
                 for (int step = 0; step <= Steps && !cancel.IsCancellationRequested; step++)
                 {

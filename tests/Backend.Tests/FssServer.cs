@@ -11,6 +11,8 @@ namespace Backend.Tests
     public sealed class FssServer : IDisposable
     {
         private readonly Process _process;
+
+        public Process Process => _process;
         private readonly List<string> _output = new List<string>();
 
         public int Port { get; }
@@ -54,9 +56,16 @@ namespace Backend.Tests
 
         public void Dispose()
         {
-            if (!_process.HasExited)
-                _process.Kill();
-            _process.Dispose();
+            try
+            {
+                if (!_process.HasExited)
+                    _process.Kill();
+                _process.Dispose();
+            }
+            catch (InvalidOperationException)
+            {
+                // The search definition has stopped and disposed it already.
+            }
         }
     }
 }
