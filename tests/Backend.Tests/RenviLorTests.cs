@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using RenviLor.Client;
 using RenviLor.SearchAgent;
 using RenviLor.SearchUserControl;
@@ -129,6 +130,137 @@ namespace Backend.Tests
                 Assert.Equal(To, status.Position);
                 Assert.Equal(2, run.Filter.StatusContainer.ProgressLookup.Count);
             }
+        }
+
+        [Fact]
+        public void CancellingOneSearchOrAllCancelsThemOnTheServer()
+        {
+            using (var run = new SearchRun(stepMs: 400))
+            {
+                SearchHandlerIVA entrance = run.Filter.AvailableCameras[run.Entrance].IvaSearch, yard = run.Filter.AvailableCameras[run.Yard].IvaSearch;
+                var search = Task.Run(() => run.Run());
+                Assert.True(SpinWait.SpinUntil(() => entrance.transactionID != 0 && yard.transactionID != 0, 5000));
+                run.Filter.CancelSearchRequested(entrance.transactionID);
+                Assert.True(search.Wait(10000));
+                Assert.True(run.Stopped);
+                Assert.Contains(run.Fss.Requests, r => r.StartsWith("Search.Cancel") && r.Contains(":" + entrance.transactionID + "}"));
+                Assert.DoesNotContain(run.Fss.Requests, r => r.StartsWith("Search.Cancel") && r.Contains(":" + yard.transactionID + "}"));
+
+                ulong before = yard.transactionID;
+                search = Task.Run(() => run.Run());
+                Assert.True(SpinWait.SpinUntil(() => entrance.transactionID > before && yard.transactionID > before, 5000));
+                run.Filter.CancelSearchRequested(0);
+                Assert.True(search.Wait(2000));
+                Assert.Contains(run.Fss.Requests, r => r.StartsWith("Search.Cancel") && r.Contains(":" + entrance.transactionID + "}"));
+                Assert.Contains(run.Fss.Requests, r => r.StartsWith("Search.Cancel") && r.Contains(":" + yard.transactionID + "}"));
+            }
+        }
+
+        [Fact]
+        public void AnUnreachableServerOrAShortConfigurationEndsTheSearchWithAnError()
+        {
+            using (var run = new SearchRun(fssPort: FssServer.FreePort().ToString()))
+            {
+                run.Run();
+                Assert.Contains("Forensic search server at ws://localhost:", Assert.IsType<CustomSearchError>(Assert.Single(run.Errors)).Message);
+                Assert.Empty(run.Results);
+                Assert.True(run.Stopped);
+            }
+            using (var run = new SearchRun())
+            {
+                run.Filter.AvailableCameras[run.Entrance].IvaSearch.SearchConfig = new byte[29];
+                run.Run();
+                Assert.IsType<InvalidFilterSearchError>(Assert.Single(run.Errors));
+                Assert.DoesNotContain(run.Fss.Requests, r => r.StartsWith("Search.Create"));
+            }
+        }
+
+        [Fact]
+        public void AScopeChangeAddsAndRemovesCamerasAndTheInlineTextCountsTheSelectedOnes()
+        {
+            var host = new PluginHost();
+            Item found = Camera("Found"), disabled = Camera("Disabled", enableFs: false), bare = Camera("Bare", metadata: false);
+            FSA_SearchDefinition definition = host.CreateDefinition(found, disabled);
+            var filter = (FilterValue_IVA)definition.SearchCriteria.AddFilter(host.Agent.SearchFilters.OfType<FSA_SearchFilter_IVA>().Single());
+            Assert.True(filter.AvailableCameras[found].IsEnabled);
+            Assert.Equal(found.GetRelated()[0].Serialize(), filter.AvailableCameras[found].MetaItem);
+            Assert.False(filter.AvailableCameras[disabled].IsEnabled);
+
+            string text = null;
+            filter.Updated += () => text = filter.DisplayValue;
+            filter.AvailableCameras[found].IvaSearch.InSearchQueue = true;
+            definition.ChangeScope(new SearchScope(From, To, new[] { found, bare }));
+            Assert.Equal(new[] { found, bare }, filter.AvailableCameras.Keys);
+            Assert.False(filter.AvailableCameras[bare].IsEnabled);
+            Assert.Equal("1 Camera selected", text);
+            Assert.True(filter.ScopeChanged);
+
+            filter.AvailableCameras[bare].IvaSearch.InSearchQueue = true;
+            definition.ChangeScope(new SearchScope(From, To, new[] { found, bare }));
+            Assert.Equal("2 Cameras selected", text);
+            definition.Close();
+        }
+
+        [Fact]
+        public void GetMetadataConfigReadsTheConfigAndTheRangeOfTheRecordedMetadata()
+        {
+            Item camera = Camera("Recorded");
+            RecordMetadata(camera, From.AddMinutes(-5), new byte[] { 9 });
+            RecordMetadata(camera, From.AddMinutes(3), Config);
+            VideoOS.Platform.Data.MetadataPlaybackSource.AddRecord(camera.GetRelated()[0], From.AddMinutes(7), "<tt:MetadataStream />");
+
+            Assert.Equal(Config, FSA_SearchFilter_IVA.GetMetadataConfig(camera, From, To, out DateTime begin, out DateTime end, false));
+            Assert.Equal(From.AddMinutes(3), begin);
+            Assert.Equal(From.AddMinutes(7), end);
+
+            Assert.Null(FSA_SearchFilter_IVA.GetMetadataConfig(camera, To, To.AddHours(1), out begin, out end, false));
+            Assert.Equal(DateTime.MinValue, begin);
+            Assert.Equal(DateTime.MaxValue, end);
+        }
+
+        [Fact]
+        public void AWindowPositionSavedUnderOneDisplayLayoutIsReadBackUnderItAndDroppedUnderAnother()
+        {
+            Type type = typeof(RenviLor.FSA_PluginDefinition).Assembly.GetType("RenviLor.SearchUserControl.FilterWindowPosition");
+            object Make() => Activator.CreateInstance(type, true);
+            object Call(object target, string name, params object[] args) => type.GetMethod(name).Invoke(target, args);
+            object Get(object target, string name) => type.GetProperty(name).GetValue(target);
+            void Set(object target, string name, object value) => type.GetProperty(name).SetValue(target, value);
+
+            object saved = Make();
+            Set(saved, "Top", 120.0);
+            Set(saved, "Left", 40.0);
+            Call(saved, "GenerateDisplayString", true);
+            Set(saved, "IsInit", true);
+            Call(saved, "Close");
+            object read = Make();
+            Call(read, "Init");
+            Assert.True((bool)Get(read, "IsInit"));
+            Assert.Equal(120.0, Get(read, "Top"));
+            Assert.Equal(40.0, Get(read, "Left"));
+
+            Set(saved, "DisplayString", "0OtherDisplayTrue1OtherDisplayFalse");
+            Call(saved, "Close");
+            read = Make();
+            Call(read, "Init");
+            Assert.False((bool)Get(read, "IsInit"));
+            Assert.Equal(0.0, Get(read, "Top"));
+        }
+
+        [Fact]
+        public void SavedSettingsAreWhatTheSearchDefinitionReadsAndAPortThatIsNoNumberIsRefused()
+        {
+            var host = new PluginHost();
+            Assert.True(SaveSettings(host.Settings, "6001", out string error));
+            Assert.False(SaveSettings(host.Settings, "port", out error));
+            Assert.Contains("port", error);
+
+            var next = new PluginHost();
+            FSA_SearchDefinition definition = next.CreateDefinition();
+            Assert.Equal(6001, Field(definition, "_serverPort"));
+            Assert.Equal("localhost", Field(definition, "_serverString"));
+            Assert.Equal(3554, Field(definition, "_proxyPort"));
+            definition.Close();
         }
     }
 }
