@@ -52,8 +52,8 @@ namespace FssStandIn
                     {
                         JObject request = JObject.Parse(text);
                         JToken id = request["id"];
-                        JObject param = request["params"] as JObject;
-                        Console.WriteLine("{0} {1}", request["method"], param?.ToString(Newtonsoft.Json.Formatting.None));
+                        JObject param = request["params"] as JObject ?? new JObject();
+                        Console.WriteLine("{0} {1}", request["method"], param.ToString(Newtonsoft.Json.Formatting.None));
                         try
                         {
                             switch ((string)request["method"])
@@ -65,11 +65,11 @@ namespace FssStandIn
                                     string type = (string)param["searchType"];
                                     if (end <= start || (type != "IVA" && type != "Config") || (type == "IVA" && param["searchConfig"] == null))
                                         throw new ArgumentException("Invalid search parameters");
+                                    JObject recording = recordings[ItemOf((string)param["recordingUrl"])] as JObject;
                                     var cancel = new CancellationTokenSource();
                                     lock (running)
                                         running[tid] = cancel;
                                     connection.Send(Reply(id, new JObject(new JProperty("transactionID", tid))));
-                                    JObject recording = recordings[ItemOf((string)param["recordingUrl"])] as JObject;
                                     new Thread(() =>
                                     {
                                         RunSearch(connection, tid, type, start, end, recording, stepMs, cancel.Token);
@@ -92,7 +92,7 @@ namespace FssStandIn
                                     break;
                             }
                         }
-                        catch (Exception e) when (e is ArgumentException || e is FormatException || e is NullReferenceException || e is InvalidCastException)
+                        catch (Exception e) when (e is ArgumentException || e is FormatException || e is InvalidCastException)
                         {
                             connection.Send(Error(id, -32602, "Invalid params: " + e.Message));
                         }
