@@ -94,7 +94,7 @@ namespace RenviLor.Client
         /// </summary>
         private class SettingsUserControl : UserControl
         {
-            private readonly TableLayoutPanel _layout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, AutoSize = true };
+            private readonly TableLayoutPanel _layout = new TableLayoutPanel { Dock = DockStyle.Top, ColumnCount = 2, AutoSize = true };
 
             public SettingsUserControl(string fssServerAddress, int fssPort, string rtspProxy, int rtspProxyPort)
             {
