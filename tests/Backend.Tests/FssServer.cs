@@ -19,12 +19,12 @@ namespace Backend.Tests
 
         public Uri Uri => new Uri("ws://localhost:" + Port + "/");
 
-        public FssServer(string recordingsJson, int stepMs = 50, string exe = "FssStandIn.exe")
+        public FssServer(string recordingsJson, int stepMs = 50)
         {
             Port = FreePort();
             string data = Path.GetTempFileName();
             File.WriteAllText(data, recordingsJson);
-            _process = Process.Start(new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe), Port + " \"" + data + "\" " + stepMs)
+            _process = Process.Start(new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FssStandIn.exe"), Port + " \"" + data + "\" " + stepMs)
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
