@@ -51,7 +51,10 @@ namespace RenviLor.SearchAgent
                     notification => OnNotification(notification, handler)).Result;
                 handler.transactionID = search.m_transactionID;
                 lock (_searches)
-                    _searches[search.m_transactionID] = search;
+                {
+                    if (!search.m_finished)
+                        _searches[search.m_transactionID] = search;
+                }
                 return true;
             }
             catch (Exception e)
@@ -64,6 +67,9 @@ namespace RenviLor.SearchAgent
 
         private void OnNotification(INotification notification, SearchHandlerIVA handler)
         {
+            // The first notifications of a search may come before StartIVASearch has returned its id.
+            handler.transactionID = (notification as SearchStatusNotification)?.transactionID ?? (notification as SearchResultNotification)?.transactionID
+                ?? ((SearchFinishedNotification)notification).transactionID;
             if (notification is SearchFinishedNotification finished)
             {
                 lock (_searches)

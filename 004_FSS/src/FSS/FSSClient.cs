@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.WebSockets;
@@ -26,6 +27,7 @@ namespace FSS
         public bool m_finished { get; internal set; } = false;
         public ulong m_transactionID { get; private set; }
         private Action<INotification> m_cbNotifications;
+        [ThreadStatic] private static bool t_notifying;
 
         private Search()
         {
@@ -40,9 +42,13 @@ namespace FSS
         //search cancel
         public void Cancel()
         {
-            // Blocks until the server answers Search.Cancel; throws if the transaction was already
-            // removed from the client's job table, for example after a finished notification.
-            m_manager.Cancel(m_transactionID).Wait();
+            // Blocks until the server answers Search.Cancel, except inside a notification callback:
+            // that runs on the receive loop, which must deliver the reply. Throws if the transaction
+            // was already removed from the client's job table, for example after a finished
+            // notification.
+            Task cancel = m_manager.Cancel(m_transactionID);
+            if (!t_notifying)
+                cancel.Wait();
         }
 
         public void RegisterNotificationCallback(Action<INotification> callback)
@@ -65,7 +71,15 @@ namespace FSS
         {
             if (m_cbNotifications != null)
             {
-                m_cbNotifications(notification);
+                t_notifying = true;
+                try
+                {
+                    m_cbNotifications(notification);
+                }
+                finally
+                {
+                    t_notifying = false;
+                }
             }
             // Exact type match: a subclass of SearchFinishedNotification would not mark the search
             // finished.
@@ -190,27 +204,32 @@ namespace FSS
 
     /// <summary>
     /// One connection per instance. m_jobs maps server transaction IDs to live searches; entries
-    /// are added on Search.Create and removed on Search.Finished.
+    /// are added on Search.Create and removed on Search.Finished, from several threads.
     /// </summary>
     public class FSAPI
     {
         private const string FORMAT_DATETIME_FOR_VCSTIME = "yyyy-MM-ddTHH:mm:ss.fffZ";
         private readonly JsonRpc.Client m_client;
-        private readonly Dictionary<ulong, Search> m_jobs;
+        private readonly IDictionary<ulong, Search> m_jobs;
+        // Notifications for a transaction not in m_jobs while a Search.Create is under way: the
+        // server may send them before StartSearch has taken the reply. Handled once it adds the job.
+        private readonly Dictionary<ulong, List<Action>> m_early = new Dictionary<ulong, List<Action>>();
+        private int m_creating;
 
         public FSAPI(Uri fssHost)
         {
             // The constructor blocks until the socket is connected, and callbacks are registered
             // only after that, so a notification arriving in between finds no handler and is
             // logged as an unknown method.
-            m_client = JsonRpc.Client.Create(fssHost, new NetworkCredential("user","password"));
+            // No credentials are built in: the connection takes those of the process.
+            m_client = JsonRpc.Client.Create(fssHost, null);
             m_client.ConnectAsync().Wait();
             m_client.RegisterNotificationCallback("Search.Result", OnResultNotification);
             m_client.RegisterNotificationCallback("Search.Status", OnStatusNotification);
             m_client.RegisterNotificationCallback("Search.Finished", OnFinishedNotification);
             // Created after the callbacks are registered; a handler running before this line would
             // see a null table.
-            m_jobs = new Dictionary<ulong, Search>();
+            m_jobs = new ConcurrentDictionary<ulong, Search>();
 
 
             return;
@@ -220,12 +239,17 @@ namespace FSS
         {
             // Cancel waits for each server reply; a Finished notification may make Done remove an
             // entry meanwhile, so the jobs are enumerated from a copy.
-            foreach (KeyValuePair<ulong,Search> job in m_jobs.ToList())
+            try
             {
-                job.Value.Cancel();
+                foreach (KeyValuePair<ulong,Search> job in m_jobs.ToList())
+                {
+                    job.Value.Cancel();
+                }
             }
-            
-            m_client.Dispose();
+            finally
+            {
+                m_client.Dispose();
+            }
         }
 
         private void OnResultNotification(JToken parameters)
@@ -243,6 +267,10 @@ namespace FSS
                 var transactionID = jsonTransId.ToObject<ulong>();
                 // Notifications can arrive for IDs not in m_jobs, for example after Done has
                 // removed them or before StartSearch has added them.
+                if (KeptForStartSearch(transactionID, () => OnResultNotification(parameters)))
+                {
+                    return;
+                }
                 if (!m_jobs.ContainsKey(transactionID))
                 {
                     throw new UnknownTidException($"Result received for unknown transactionID {transactionID}, ignoring result");                    
@@ -354,6 +382,10 @@ namespace FSS
                     throw new MissingDataException("Status notification without transaction Id");
                 }
                 var transactionID = jsonTransId.ToObject<ulong>();
+                if (KeptForStartSearch(transactionID, () => OnStatusNotification(parameters)))
+                {
+                    return;
+                }
                 if (!m_jobs.ContainsKey(transactionID))
                 {
                     throw new UnknownTidException($"Status received for unknown transactionID {transactionID}, ignoring result");
@@ -398,6 +430,10 @@ namespace FSS
                     throw new MissingDataException("Status notification without transaction Id");
                 }
                 var transactionID = jsonTransId.ToObject<ulong>();
+                if (KeptForStartSearch(transactionID, () => OnFinishedNotification(parameters)))
+                {
+                    return;
+                }
                 if (!m_jobs.ContainsKey(transactionID))
                 {
                     throw new UnknownTidException($"Finish received for unknown transactionID {transactionID}, ignoring result");
@@ -438,6 +474,27 @@ namespace FSS
             {
                 Console.WriteLine(e.ToString());
                 throw;
+            }
+        }
+
+        /// <summary>
+        /// True when the notification is kept for a search that a Search.Create under way may
+        /// still add.
+        /// </summary>
+        private bool KeptForStartSearch(ulong transactionID, Action handle)
+        {
+            lock (m_early)
+            {
+                if (m_creating == 0 || m_jobs.ContainsKey(transactionID))
+                {
+                    return false;
+                }
+                if (!m_early.ContainsKey(transactionID))
+                {
+                    m_early[transactionID] = new List<Action>();
+                }
+                m_early[transactionID].Add(handle);
+                return true;
             }
         }
 
@@ -485,8 +542,12 @@ namespace FSS
         {
             try
             {
-                // Notifications for the new transaction may arrive before m_jobs.Add below and are
-                // then rejected as unknown.
+                // Notifications for the new transaction may arrive before m_jobs.Add below: they
+                // are kept meanwhile and handled, in order, when it is added.
+                lock (m_early)
+                {
+                    m_creating++;
+                }
                 var retObj = await m_client.Transaction("Search.Create", param, cancellationToken);
                 Console.WriteLine(retObj.ToString());
                 JToken result;
@@ -496,8 +557,26 @@ namespace FSS
                     Search j = new Search(this, transactionID);
 
                     j.RegisterNotificationCallback(callback);
-                    // Add throws if the server reuses a transaction ID that is still active.
-                    m_jobs.Add(transactionID, j);
+                    lock (m_early)
+                    {
+                        // Add throws if the server reuses a transaction ID that is still active.
+                        m_jobs.Add(transactionID, j);
+                        if (m_early.TryGetValue(transactionID, out List<Action> early))
+                        {
+                            m_early.Remove(transactionID);
+                            foreach (Action handle in early)
+                            {
+                                try
+                                {
+                                    handle();
+                                }
+                                catch (Exception)
+                                {
+                                    // The handler has logged it.
+                                }
+                            }
+                        }
+                    }
 
                     return j;
                 }
@@ -510,6 +589,17 @@ namespace FSS
             {
                 Console.WriteLine(e.ToString());
                 throw;
+            }
+            finally
+            {
+                lock (m_early)
+                {
+                    // Kept notifications that no search took are for unknown transactions.
+                    if (--m_creating == 0)
+                    {
+                        m_early.Clear();
+                    }
+                }
             }
         }
 

@@ -66,9 +66,9 @@ namespace JsonRpc
             request.Add(new JProperty("id", msgId));
             request.Add(new JProperty("method", method));
             request.Add(new JProperty("params", parameters));
-            // ASCII encoding turns every non-ASCII character, for example in rule names or URLs,
-            // into '?'.
-            return Encoding.ASCII.GetBytes(request.ToString());
+            // UTF-8, the encoding of a WebSocket text message, keeps non-ASCII characters, for
+            // example in rule names or URLs.
+            return Encoding.UTF8.GetBytes(request.ToString());
         }
         
         protected JObject Deserialize(byte[] readBuffer, int numBytesRead)
@@ -76,7 +76,7 @@ namespace JsonRpc
             // Reads from m_recvBuffer, not from readBuffer, so the argument only matters through
             // numBytesRead.
             ArraySegment<byte> frame = new ArraySegment<byte>(m_recvBuffer, 0, numBytesRead);
-            return JObject.Parse(Encoding.ASCII.GetString(frame.ToArray()));
+            return JObject.Parse(Encoding.UTF8.GetString(frame.ToArray()));
         }
     }
 
@@ -86,6 +86,7 @@ namespace JsonRpc
         private ulong m_curMsgId;
         private readonly Dictionary<ulong, TaskCompletionSource<JToken>> m_transactions;
         private readonly Dictionary<string, Action<JToken>> m_notificationCbs;
+        private readonly SemaphoreSlim m_sendLock = new SemaphoreSlim(1);
         
         public ClientWebSocket(Uri uri, NetworkCredential credentials) : base(uri, credentials)
         {
@@ -98,7 +99,8 @@ namespace JsonRpc
             // missing file throws here and no client is built.
             var certificate = X509Certificate.CreateFromCertFile(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\127.0.0.1.pfx");
             m_webSocket.Options.ClientCertificates.Add(certificate);            
-            m_webSocket.Options.UseDefaultCredentials = true;
+            // The default credentials of the process serve only when the caller supplies none.
+            m_webSocket.Options.UseDefaultCredentials = credentials == null;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             // Accepts a server certificate only when the chain and name checks pass with no
             // errors.
@@ -122,18 +124,33 @@ namespace JsonRpc
 
         public override async Task<JToken> Transaction(string method, JToken parameters, CancellationToken cancellationToken)
         {
-            // IDs start at 0 and grow per request; neither this counter nor the dictionaries are
-            // locked, so concurrent calls from several threads can clash.
-            ulong msgId = m_curMsgId++;
+            // IDs start at 0 and grow per request; the counter and the table are taken under one
+            // lock, since calls come from several threads while the receive loop removes entries.
+            ulong msgId;
             var task = new TaskCompletionSource<JToken>();
-            m_transactions.Add(msgId, task);
+            lock (m_transactions)
+            {
+                msgId = m_curMsgId++;
+                m_transactions.Add(msgId, task);
+            }
             var msg = Client.Serialize(method, parameters, msgId);
             // If sending fails, the entry stays in m_transactions and is only failed when the
-            // receive loop later stops on an error.
-            await m_webSocket.SendAsync(new ArraySegment<byte>(msg), WebSocketMessageType.Text, true, cancellationToken);
-            // Completes only when the receive loop sees a reply with this ID; the cancellation
-            // token covers the send, not the wait for the reply.
-            return await task.Task;
+            // receive loop later stops on an error. The socket takes one send at a time.
+            await m_sendLock.WaitAsync();
+            try
+            {
+                await m_webSocket.SendAsync(new ArraySegment<byte>(msg), WebSocketMessageType.Text, true, cancellationToken);
+            }
+            finally
+            {
+                m_sendLock.Release();
+            }
+            // Completes when the receive loop sees a reply with this ID, or cancelled with the
+            // token, which then drops the entry.
+            using (cancellationToken.Register(() => { lock (m_transactions) { if (m_transactions.Remove(msgId)) task.TrySetCanceled(); } }))
+            {
+                return await task.Task;
+            }
         }
 
         public override void RegisterNotificationCallback(string methodName, Action<JToken> callback)
@@ -153,15 +170,16 @@ namespace JsonRpc
             ArraySegment<byte> frame;
             do
             {
-                string fullMessage = "";
+                var fullMessage = new MemoryStream();
                 try
                 {
                     do
                     {
                         socketResult = await m_webSocket.ReceiveAsync(new ArraySegment<byte>(m_recvBuffer), m_recvCancelationTokenSource.Token);
                         frame = new ArraySegment<byte>(m_recvBuffer, 0, socketResult.Count);
-                        // Frames are joined as text per frame; decoding is ASCII as in Serialize.
-                        fullMessage += Encoding.ASCII.GetString(frame.ToArray());
+                        // Frames are joined as bytes; the whole message is decoded as UTF-8, as in
+                        // Serialize.
+                        fullMessage.Write(frame.Array, frame.Offset, frame.Count);
                         if (socketResult.EndOfMessage)
                         {
                             break;
@@ -173,7 +191,10 @@ namespace JsonRpc
                     Console.WriteLine("Exception during receive " + e.ToString());
                     // On a receive failure every pending transaction is failed, so no awaiting
                     // caller hangs; the entries themselves are not removed.
-                    foreach (var tr in m_transactions)
+                    List<KeyValuePair<ulong, TaskCompletionSource<JToken>>> pending;
+                    lock (m_transactions)
+                        pending = m_transactions.ToList();
+                    foreach (var tr in pending)
                     {
                         string msg = "Connection failed: " + e.ToString();
                         tr.Value.SetException(new ErrorInCommandException(msg));
@@ -186,7 +207,7 @@ namespace JsonRpc
                 }
                 try
                 {
-                    var jsonFrame = JObject.Parse(fullMessage);
+                    var jsonFrame = JObject.Parse(Encoding.UTF8.GetString(fullMessage.ToArray()));
                     JToken jsonToken;
                     // Messages with an id are replies to Transaction; those without are server
                     // notifications routed by method name.
@@ -194,10 +215,14 @@ namespace JsonRpc
                     {
                         var msgId = jsonToken.ToObject<ulong>();
                         // Replies for unknown IDs are ignored without a log line.
-                        if (m_transactions.ContainsKey(msgId))
+                        TaskCompletionSource<JToken> corr;
+                        lock (m_transactions)
                         {
-                            var corr = m_transactions[msgId];
-                            m_transactions.Remove(msgId);
+                            if (m_transactions.TryGetValue(msgId, out corr))
+                                m_transactions.Remove(msgId);
+                        }
+                        if (corr != null)
+                        {
                             JToken error;
                             if (jsonFrame.TryGetValue("error", out error))
                             {
