@@ -1,8 +1,10 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Reflection;
 using System.Text;
 using TorviRix;
+using VideoOS.Platform.License;
 using Xunit;
 using SdkEnvironment = VideoOS.Platform.SDK.Environment;
 
@@ -60,6 +62,31 @@ namespace Backend.Tests
             Assert.True(login.Login());
             var cache = Assert.IsType<CredentialCache>(SdkEnvironment.Servers[new Uri("http://vms.test:82/")]);
             Assert.Equal("ann", cache.GetCredential(new Uri("http://vms.test:82/"), "Basic").UserName);
+        }
+
+        [Fact]
+        public void TheProgramsKeyAloneDoesNotReadAStoredPasswordAndOneStoredWithItStillLogsIn()
+        {
+            var login = new MilestoneLogin("Test" + Guid.NewGuid().ToString("N"));
+            login.StoreConnection("bob", "secret", "Negotiate", "http://vms.test:85/");
+            Guid key = (Guid)typeof(MilestoneLogin).GetField("_enc", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(login);
+            Guid iv = (Guid)typeof(MilestoneLogin).GetField("_iv", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(login);
+            var programKey = new CryptoHelper(CryptoHelper.CreateSymmetricAlgorithmConfigurationXml(EncryptionAlgorithm.TripleDESCryptoServiceProvider, key.ToByteArray(), iv.ToByteArray(), CompressionType.None));
+            var registry = new IPPSharpHelpers.RegistryClass(MilestoneLogin.ApplicationProductName);
+            string read;
+            try
+            {
+                read = programKey.DecryptStringData(Convert.FromBase64String(registry.GetRegKey("word")));
+            }
+            catch (System.Security.Cryptography.CryptographicException)
+            {
+                read = null;
+            }
+            Assert.NotEqual("secret", read);
+
+            registry.SetRegKey("word", Convert.ToBase64String(programKey.EncryptStringData("stored before")));
+            Assert.True(login.Login());
+            Assert.Equal("stored before", Assert.IsType<NetworkCredential>(SdkEnvironment.Servers[new Uri("http://vms.test:85/")]).Password);
         }
 
         [Fact]

@@ -29,6 +29,7 @@ namespace TorviRix
             if (prefix == "Main" && _logfileName != LogFileName())
             {
                 _logfileName = LogFileName();
+                Trace.Close();
                 Trace.Listeners.Clear();
                 Trace.Listeners.Add(new TextWriterTraceListener(filepath + "\\" + _logfileName));
             }

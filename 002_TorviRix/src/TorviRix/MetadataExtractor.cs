@@ -34,7 +34,6 @@ namespace TorviRix
                     posStart = origData.IndexOf("<" + target + ">", searchStart);
                     posEnd = origData.IndexOf("</" + target + ">", posStart + 1);
                     cutLength = target.Length + 2;
-                    raw = true;
                     if (posStart == -1 || posEnd == -1)
                     {
                         rawCount++;
@@ -49,7 +48,7 @@ namespace TorviRix
 
                     if (posStart != -1 && posEnd != -1)
                     {
-
+                        raw = target == "OriginalData";
 
                         byte[] raw_tt_data = Convert.FromBase64String(origData.Substring(posStart + cutLength, posEnd - (posStart + cutLength)));
                         int len = raw_tt_data.Length;

@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using IPPSharpHelpers;
 using VideoOS.Platform.License;
 using System.Diagnostics;
+using System.Security.Cryptography;
 using VideoOS.Platform.SDK.Platform;
 
 
@@ -47,9 +48,9 @@ namespace TorviRix
                 string wordEncoded = regC.GetRegKey("word");
                 string userEncoded = regC.GetRegKey("user");
                 string locEncoded = regC.GetRegKey("location");
-                byte[] word = Convert.FromBase64String(wordEncoded);
-                byte[] userE = Convert.FromBase64String(userEncoded);
-                byte[] loc = Convert.FromBase64String(locEncoded);
+                byte[] word = Unprotect(Convert.FromBase64String(wordEncoded));
+                byte[] userE = Unprotect(Convert.FromBase64String(userEncoded));
+                byte[] loc = Unprotect(Convert.FromBase64String(locEncoded));
                 var cry = new CryptoHelper(CryptoHelper.CreateSymmetricAlgorithmConfigurationXml(EncryptionAlgorithm.TripleDESCryptoServiceProvider,_enc.ToByteArray(),_iv.ToByteArray(),CompressionType.None));
                 user = cry.DecryptStringData(userE);
                 pw = cry.DecryptStringData(word);
@@ -167,9 +168,9 @@ namespace TorviRix
                 byte[] userE = cry.EncryptStringData(user);
                 byte[] word = cry.EncryptStringData(pw);
                 byte[] loc = cry.EncryptStringData(location);
-                string wordEncoded = Convert.ToBase64String(word);
-                string userEncoded = Convert.ToBase64String(userE);
-                string locEncoded = Convert.ToBase64String(loc);
+                string wordEncoded = Convert.ToBase64String(ProtectedData.Protect(word, null, DataProtectionScope.CurrentUser));
+                string userEncoded = Convert.ToBase64String(ProtectedData.Protect(userE, null, DataProtectionScope.CurrentUser));
+                string locEncoded = Convert.ToBase64String(ProtectedData.Protect(loc, null, DataProtectionScope.CurrentUser));
                 regC.SetRegKey("word", wordEncoded);
                 regC.SetRegKey("user", userEncoded);
                 regC.SetRegKey("location", locEncoded);
@@ -177,8 +178,25 @@ namespace TorviRix
             catch (Exception ex)
             {
                 _eventLog?.WriteEntry("Unsepcific error: " + ex.Message, EventLogEntryType.Error);
+                throw;
             }
 
+        }
+
+        /// <summary>
+        /// Stored values are protected for the Windows user (DPAPI), so the program's own key alone does not read
+        /// them. A value stored before that carries only the encryption with that key and is taken as it is.
+        /// </summary>
+        private static byte[] Unprotect(byte[] stored)
+        {
+            try
+            {
+                return ProtectedData.Unprotect(stored, null, DataProtectionScope.CurrentUser);
+            }
+            catch (CryptographicException)
+            {
+                return stored;
+            }
         }
 
         public string Server()
