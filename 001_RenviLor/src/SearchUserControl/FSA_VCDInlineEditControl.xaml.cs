@@ -212,7 +212,7 @@ namespace RenviLor.SearchUserControl
 
         private void OnProgressWindowClosed(object sender, EventArgs e)
         {
-            _wpfProgressgWindow.Closed -= OnSearchConfigWindowClosed;
+            _wpfProgressgWindow.Closed -= OnProgressWindowClosed;
             _wpfProgressgWindow = null;
         }
 
@@ -327,7 +327,7 @@ namespace RenviLor.SearchUserControl
 
         private static string GetConfigName()
         {
-            return System.Windows.Forms.Application.UserAppDataPath + @"Ixdalin\FSA\" + "FSA2022A" + ".cfg";
+            return System.Windows.Forms.Application.UserAppDataPath + @"\Ixdalin\FSA\" + "FSA2022A" + ".cfg";
         }
 
         /// <summary>
