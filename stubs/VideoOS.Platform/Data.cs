@@ -78,7 +78,7 @@ namespace VideoOS.Platform.Data
         }
     }
 
-    public class BitmapData
+    public class BitmapData : IDisposable
     {
         private readonly Bitmap _bitmap;
 
@@ -90,6 +90,11 @@ namespace VideoOS.Platform.Data
         public Bitmap GetBitmap()
         {
             return _bitmap;
+        }
+
+        public void Dispose()
+        {
+            _bitmap.Dispose();
         }
     }
 

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -51,6 +53,7 @@ namespace Backend.Tests
             public readonly List<SearchResultData> Results = new List<SearchResultData>();
             public readonly List<SearchError> Errors = new List<SearchError>();
             public bool Stopped;
+            private bool _closed;
 
             public SearchRun(int stepMs = 50, string fssPort = null)
             {
@@ -79,10 +82,39 @@ namespace Backend.Tests
                 Definition.RunSearch(Guid.NewGuid(), CancellationToken.None);
             }
 
+            /// <summary>The vcdssms service ends on its own.</summary>
+            public void EndVcdssms()
+            {
+                var vcdssms = (Process)Field(Definition, "_vcdssProcess");
+                vcdssms.Kill();
+                vcdssms.WaitForExit();
+            }
+
+            public void Close()
+            {
+                if (!_closed)
+                    Definition.Close();
+                _closed = true;
+            }
+
             public void Dispose()
             {
-                Definition.Close();
+                Close();
                 Fss.Dispose();
+            }
+        }
+
+        /// <summary>Whether the process has ended, or ends within a few seconds.</summary>
+        private static bool Ended(int pid)
+        {
+            try
+            {
+                using (Process process = Process.GetProcessById(pid))
+                    return process.WaitForExit(5000);
+            }
+            catch (ArgumentException)
+            {
+                return true;
             }
         }
 
@@ -154,6 +186,89 @@ namespace Backend.Tests
                 Assert.Contains(run.Fss.Requests, r => r.StartsWith("Search.Cancel") && r.Contains(":" + entrance.transactionID + "}"));
                 Assert.Contains(run.Fss.Requests, r => r.StartsWith("Search.Cancel") && r.Contains(":" + yard.transactionID + "}"));
             }
+        }
+
+        [Fact]
+        public void AnotherFilterAddedWhileTheSearchRunsLetsItRunToItsEnd()
+        {
+            using (var run = new SearchRun(stepMs: 300))
+            {
+                SearchHandlerIVA yard = run.Filter.AvailableCameras[run.Yard].IvaSearch;
+                var search = Task.Run(() => run.Run());
+                Assert.True(SpinWait.SpinUntil(() => yard.transactionID != 0, 5000));
+                run.Definition.SearchCriteria.AddFilter(new FSA_SearchFilter_Rule());
+                Assert.True(search.Wait(10000));
+                Assert.All(run.Filter.StatusContainer.ProgressLookup.Values, camera => Assert.Equal(To, camera.Position));
+                Assert.Equal(2, run.Results.Count);
+            }
+        }
+
+        [Fact]
+        public void AServiceThatEndedIsStoppedOnCloseStopsTheOtherBeforeARestartAndAFailedRestartEndsTheSearchWithAnError()
+        {
+            using (var run = new SearchRun())
+            {
+                int fss = run.Fss.Process.Id;
+                run.EndVcdssms();
+                run.Close();
+                Assert.True(Ended(fss));
+            }
+            using (var run = new SearchRun())
+            {
+                int fss = run.Fss.Process.Id;
+                run.EndVcdssms();
+                run.Run();
+                Assert.Equal("Search backend not properly started.", Assert.IsType<CustomSearchError>(Assert.Single(run.Errors)).Message);
+                Assert.True(Ended(fss));
+            }
+            using (var run = new SearchRun())
+            {
+                run.EndVcdssms();
+                // What a passed signature check leaves: the services' own files, which this machine does not have.
+                ((ProcessStartInfo)Field(run.Definition, "_fssProcessInfo")).FileName = Path.Combine("_Ixdalin_FSS_Bin", "fss.exe");
+                ((ProcessStartInfo)Field(run.Definition, "_vcdssProcessInfo")).FileName = Path.Combine("_Ixdalin_FSS_Bin", "vcdssms.exe");
+                run.Run();
+                Assert.Equal("Search backend not properly started.", Assert.IsType<CustomSearchError>(Assert.Single(run.Errors)).Message);
+            }
+        }
+
+        [Fact]
+        public void AStartThatFailsAfterTheForensicSearchServerIsUpStopsItAgain()
+        {
+            // What a passed signature check leaves, with an fss that shows for five seconds that it still runs.
+            string fss = Path.GetTempFileName();
+            File.WriteAllText(fss, "#!/bin/sh\nfor i in $(seq 50); do touch \"$0.alive\"; sleep 0.1; done\n");
+            Process.Start("chmod", "+x " + fss).WaitForExit();
+            var host = new PluginHost();
+            FSA_SearchDefinition definition = host.CreateDefinition(Camera("Gate"));
+            ((ProcessStartInfo)Field(definition, "_fssProcessInfo")).FileName = fss;
+            ((ProcessStartInfo)Field(definition, "_vcdssProcessInfo")).FileName = fss;
+
+            // The camera's server holds no login settings: the start fails after fss.
+            definition.Init();
+            Assert.Null(Field(definition, "_fssProcess"));
+            Thread.Sleep(500);
+            File.Delete(fss + ".alive");
+            Thread.Sleep(500);
+            Assert.False(File.Exists(fss + ".alive"));
+            definition.Close();
+            File.Delete(fss);
+        }
+
+        [Fact]
+        public void ASecondSearchDefinitionOpenBesideTheFirstLeavesTheServicesToItAndIsDisabled()
+        {
+            var host = new PluginHost();
+            Item camera = Camera("Lobby");
+            FSA_SearchDefinition first = host.CreateDefinition(camera), second = host.CreateDefinition(camera);
+            Assert.Null(Field(second, "_fssProcessInfo"));
+            Assert.True(((FilterValue_IVA)second.SearchCriteria.AddFilter(host.Agent.SearchFilters.OfType<FSA_SearchFilter_IVA>().Single())).IsDisabled);
+            second.Close();
+            first.Close();
+
+            FSA_SearchDefinition next = host.CreateDefinition(camera);
+            Assert.NotNull(Field(next, "_fssProcessInfo"));
+            next.Close();
         }
 
         [Fact]

@@ -80,9 +80,9 @@ namespace RenviLor.SearchAgent
 
         public FSA_SearchDefinition(RenviLorSettingsPanelPlugin settingsPanelPlugin, SearchScope searchScope) : base(searchScope)
         {
-            // InstanceCount is set to 1 on every construction, so the check that follows never
-            // returns early in the code shown.
-            InstanceCount = 1;
+            // Only the first of the instances open at a time runs the services; a later one leaves
+            // them alone and its filter is disabled. Close counts the instance out again.
+            InstanceCount++;
 
             SearchCriteria.Changed += OnSearchCriteriaChanged;
             settingsPanelPlugin.Init();
@@ -222,13 +222,13 @@ namespace RenviLor.SearchAgent
 
                     _fssProcessInfo.Arguments = "-f ";
                     // fss is started before vcdssms. When vcdssms fails to start, the catch
-                    // disposes the fss handle but does not stop the process itself.
+                    // stops fss again.
                     _fssProcess = Process.Start(_fssProcessInfo);
                      
                     _vcdssProcessInfo.Arguments = "-f ";
 
                     // This condition throws a NullReferenceException when the scope item has no
-                    // login settings. The catch below then discards both process handles.
+                    // login settings. The catch below then stops fss and discards both handles.
                     if (ls.NetworkCredential.Password != "")
                     {
                         // The user name is taken in this order: basic user name, fully qualified
@@ -281,6 +281,10 @@ namespace RenviLor.SearchAgent
 
                 if (_fssProcess != null)
                 {
+                    if (!(_fssProcess.HasExited))
+                    {
+                        _fssProcess.Kill();
+                    }
                     _fssProcess.Dispose();
                     _fssProcess = null;
                 }
@@ -360,9 +364,6 @@ namespace RenviLor.SearchAgent
                     }
                     break;
             }
-
-            // Every change to the criteria clears this flag, even when no search was cancelled.
-            _searchIsOngoing = false;
         }
 
         private void UpdateInlineFilter()
@@ -739,13 +740,22 @@ namespace RenviLor.SearchAgent
                 return;
             }
 
-            // One restart is tried if either service has died. A second failure aborts the search.
+            // One restart is tried if either service has died; the other is stopped first, so it is
+            // not left running. A second failure, or a restart that failed to start, aborts the search.
             if (_vcdssProcess.HasExited || _fssProcess.HasExited)
             {
+                if (!(_vcdssProcess.HasExited))
+                {
+                    _vcdssProcess.Kill();
+                }
+                if (!(_fssProcess.HasExited))
+                {
+                    _fssProcess.Kill();
+                }
                 StartSearchProcesses();
             }
 
-            if (_vcdssProcess.HasExited || _fssProcess.HasExited)
+            if (_vcdssProcess == null || _fssProcess == null || _vcdssProcess.HasExited || _fssProcess.HasExited)
             {
                 FireErrorOccurredEvent(sessionId, new CustomSearchError("Search backend not properly started."));
                 ivaFilter.ServicesRunning = false;
@@ -1005,8 +1015,14 @@ namespace RenviLor.SearchAgent
              if (_vcdssProcess != null)
              {
                   // vcdssms is first asked to exit through stdin, and only killed if it is still
-                  // running.
-                  _vcdssProcess.StandardInput.WriteLine(this._myCurrentGuid.ToString() + ":" + "--EXIT--");
+                  // running. When it has exited already, its stdin is closed.
+                  try
+                  {
+                      _vcdssProcess.StandardInput.WriteLine(this._myCurrentGuid.ToString() + ":" + "--EXIT--");
+                  }
+                  catch (IOException)
+                  {
+                  }
                   _vcdssProcess.Exited -= OnProcessExited;
                    if (!(_vcdssProcess.HasExited))
                    {
@@ -1030,6 +1046,7 @@ namespace RenviLor.SearchAgent
             _vcdssProcessInfo = null;
             _fssProcessInfo = null;
 
+            InstanceCount--;
             base.Close();
         }
 

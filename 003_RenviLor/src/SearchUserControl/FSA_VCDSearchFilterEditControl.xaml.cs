@@ -9,6 +9,7 @@ namespace RenviLor.SearchUserControl
     using System;
     using System.Collections.Generic;
     using System.ComponentModel;
+    using System.Linq;
     using System.Drawing;
     using System.Windows;
     using System.Windows.Media;
@@ -111,7 +112,7 @@ namespace RenviLor.SearchUserControl
             // 125%. A missing presentation source is treated like a scaled display.
             if (pSource == null || pSource.CompositionTarget.TransformToDevice.M11 != 1.0)
             {
-                ExternalFilterValue.StatusContainer.SetStatus("Recommended display scaling is 100%.", "", StatusContainer.GENERAL_STATUS.OK);
+                ExternalFilterValue.StatusContainer.SetStatus("Recommended display scaling is 100%.", "", StatusContainer.GENERAL_STATUS.INFO);
             }
             foreach (Item itm in ExternalFilterValue.AvailableCameras.Keys)
             {
@@ -148,7 +149,8 @@ namespace RenviLor.SearchUserControl
                 _lblStatus.Content = "No cameras available for Ixdalin Forensic Search.";
                 return;
             }
-            _backgroundWorker.RunWorkerAsync();
+            // The worker walks its own copy of the items: Close clears the list on this thread.
+            _backgroundWorker.RunWorkerAsync(_lbCamera.Items.Cast<CheckedCollectionItem>().ToList());
         }
         #endregion
         public void ShowCloseButton(bool showIt)
@@ -554,7 +556,7 @@ namespace RenviLor.SearchUserControl
             try
             {
                 string noMetadata = "";
-                foreach (CheckedCollectionItem itm in _lbCamera.Items)
+                foreach (CheckedCollectionItem itm in (List<CheckedCollectionItem>)e.Argument)
                 {
                     if (ExternalFilterValue.AvailableCameras.ContainsKey(itm.CamItem))
                     {
@@ -583,8 +585,13 @@ namespace RenviLor.SearchUserControl
                                 {
                                     Loging.SendLog(false, "GotBitmapData: " + itm.CamItem.Name, ref FSA_PluginDefinition.LogFile, "Worker Thread");
                                     // The frame is copied into a new Bitmap so the stored
-                                    // thumbnail does not depend on the returned frame data.
-                                    ExternalFilterValue.AvailableCameras[itm.CamItem].ConfigSearch.Thumbnail = new Bitmap(_bitmapData.GetBitmap());
+                                    // thumbnail does not depend on the returned frame data;
+                                    // both are released after the copy.
+                                    using (Bitmap frame = _bitmapData.GetBitmap())
+                                    {
+                                        ExternalFilterValue.AvailableCameras[itm.CamItem].ConfigSearch.Thumbnail = new Bitmap(frame);
+                                    }
+                                    _bitmapData.Dispose();
                                 }
                                 else
                                 {
@@ -623,6 +630,7 @@ namespace RenviLor.SearchUserControl
                                     ExternalFilterValue.AvailableCameras[itm.CamItem].ConfigSearch == null)
                                 {
                                     itm.NoMetadata = "No metadata available in the given search scope.";
+                                    noMetadata += itm.CamItem.Name + "; ";
                                 }
                             }
                         }
@@ -636,6 +644,8 @@ namespace RenviLor.SearchUserControl
             catch(Exception ex)
             {
                 Loging.SendLog(false, "Error: " + ex.Message, ref FSA_PluginDefinition.LogFile, "Worker Thread");
+                // The completion handler reports it.
+                throw;
             }
 
         }
@@ -653,14 +663,15 @@ namespace RenviLor.SearchUserControl
             {
                 _lblStatus.Content = "Ready!";
                 // The selected camera's thumbnail may have been loaded only after it was first
-                // shown, so it is applied again here.
+                // shown, so it is applied again here, unless the filter was set or the editor
+                // left meanwhile, which releases the config control.
                 if (_lbCamera.SelectedItem != null)
                 {
                     if(ExternalFilterValue.AvailableCameras.ContainsKey((_lbCamera.SelectedItem as CheckedCollectionItem).CamItem))
                     {
                         if (ExternalFilterValue.AvailableCameras[(_lbCamera.SelectedItem as CheckedCollectionItem).CamItem].ConfigSearch.Thumbnail != null)
                         {
-                            _searchConfigControl.AddImageToVCA(ExternalFilterValue.AvailableCameras[(_lbCamera.SelectedItem as CheckedCollectionItem).CamItem].ConfigSearch.Thumbnail);
+                            _searchConfigControl?.AddImageToVCA(ExternalFilterValue.AvailableCameras[(_lbCamera.SelectedItem as CheckedCollectionItem).CamItem].ConfigSearch.Thumbnail);
                         }
                     }
                 }

@@ -29,7 +29,7 @@ namespace RenviLor.SearchUserControl
 
             _fSA_Progress = child;
             // The popup's close request closes this window; the subscription is removed again in
-            // EditControlCloseEvent.
+            // EditControlCloseEvent, or when the window closes.
             _fSA_Progress.CloseEvent += EditControlCloseEvent;
 
             _mainPanel.Children.Add(_fSA_Progress);
@@ -58,7 +58,8 @@ namespace RenviLor.SearchUserControl
         protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
         {
             base.OnClosing(e);
-            // Releases the popup reference; any later EditControlCloseEvent call would throw here.
+            // A window closed directly no longer follows the popup's close request.
+            _fSA_Progress.CloseEvent -= EditControlCloseEvent;
             _fSA_Progress = null;
 
         }
