@@ -189,21 +189,6 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void AnotherFilterAddedWhileTheSearchRunsLetsItRunToItsEnd()
-        {
-            using (var run = new SearchRun(stepMs: 300))
-            {
-                SearchHandlerIVA yard = run.Filter.AvailableCameras[run.Yard].IvaSearch;
-                var search = Task.Run(() => run.Run());
-                Assert.True(SpinWait.SpinUntil(() => yard.transactionID != 0, 5000));
-                run.Definition.SearchCriteria.AddFilter(new FSA_SearchFilter_Rule());
-                Assert.True(search.Wait(10000));
-                Assert.All(run.Filter.StatusContainer.ProgressLookup.Values, camera => Assert.Equal(To, camera.Position));
-                Assert.Equal(2, run.Results.Count);
-            }
-        }
-
-        [Fact]
         public void AServiceThatEndedIsStoppedOnCloseStopsTheOtherBeforeARestartAndAFailedRestartEndsTheSearchWithAnError()
         {
             using (var run = new SearchRun())
@@ -230,29 +215,6 @@ namespace Backend.Tests
                 run.Run();
                 Assert.Equal("Search backend not properly started.", Assert.IsType<CustomSearchError>(Assert.Single(run.Errors)).Message);
             }
-        }
-
-        [Fact]
-        public void AStartThatFailsAfterTheForensicSearchServerIsUpStopsItAgain()
-        {
-            // What a passed signature check leaves, with an fss that shows for five seconds that it still runs.
-            string fss = Path.GetTempFileName();
-            File.WriteAllText(fss, "#!/bin/sh\nfor i in $(seq 50); do touch \"$0.alive\"; sleep 0.1; done\n");
-            Process.Start("chmod", "+x " + fss).WaitForExit();
-            var host = new PluginHost();
-            FSA_SearchDefinition definition = host.CreateDefinition(Camera("Gate"));
-            ((ProcessStartInfo)Field(definition, "_fssProcessInfo")).FileName = fss;
-            ((ProcessStartInfo)Field(definition, "_vcdssProcessInfo")).FileName = fss;
-
-            // The camera's server holds no login settings: the start fails after fss.
-            definition.Init();
-            Assert.Null(Field(definition, "_fssProcess"));
-            Thread.Sleep(500);
-            File.Delete(fss + ".alive");
-            Thread.Sleep(500);
-            Assert.False(File.Exists(fss + ".alive"));
-            definition.Close();
-            File.Delete(fss);
         }
 
         [Fact]

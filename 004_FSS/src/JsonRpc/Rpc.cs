@@ -99,8 +99,7 @@ namespace JsonRpc
             // missing file throws here and no client is built.
             var certificate = X509Certificate.CreateFromCertFile(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\127.0.0.1.pfx");
             m_webSocket.Options.ClientCertificates.Add(certificate);            
-            // The default credentials of the process serve only when the caller supplies none.
-            m_webSocket.Options.UseDefaultCredentials = credentials == null;
+            m_webSocket.Options.UseDefaultCredentials = true;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             // Accepts a server certificate only when the chain and name checks pass with no
             // errors.
