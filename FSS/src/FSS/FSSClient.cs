@@ -238,12 +238,19 @@ namespace FSS
         public void Disconnect()
         {
             // Cancel waits for each server reply; a Finished notification may make Done remove an
-            // entry meanwhile, so the jobs are enumerated from a copy.
+            // entry meanwhile, so the jobs are enumerated from a snapshot, and a search that
+            // finished before the server got its cancel is passed over.
             try
             {
-                foreach (KeyValuePair<ulong,Search> job in m_jobs.ToList())
+                foreach (Search job in m_jobs.Values.ToList())
                 {
-                    job.Value.Cancel();
+                    try
+                    {
+                        job.Cancel();
+                    }
+                    catch (AggregateException) when (job.m_finished)
+                    {
+                    }
                 }
             }
             finally
