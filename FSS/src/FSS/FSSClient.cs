@@ -230,9 +230,6 @@ namespace FSS
             // Created after the callbacks are registered; a handler running before this line would
             // see a null table.
             m_jobs = new ConcurrentDictionary<ulong, Search>();
-
-
-            return;
         }
 
         public void Disconnect()
@@ -453,12 +450,12 @@ namespace FSS
                 {
                     var jsonErr = jsonError.ToObject<JObject>();
                     JToken item;
-                    if (!jsonErr.ToObject<JObject>().TryGetValue("code", out item))
+                    if (!jsonErr.TryGetValue("code", out item))
                     {
                         throw new MissingDataException("Finished notification contains error without error code");
                     }
                     int errorCode = item.ToObject<int>();
-                    if (!jsonErr.ToObject<JObject>().TryGetValue("message", out item))
+                    if (!jsonErr.TryGetValue("message", out item))
                     {
                         throw new MissingDataException("Finished notification contains error without error message");
                     }

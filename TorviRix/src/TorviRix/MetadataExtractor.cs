@@ -22,7 +22,6 @@ namespace TorviRix
             int posStart, posEnd = 0;
             int searchStart = 0;
             int endLength = 0;
-            int rawCount = -1;
 
             string target;
             int cutLength;
@@ -36,7 +35,6 @@ namespace TorviRix
                     cutLength = target.Length + 2;
                     if (posStart == -1 || posEnd == -1)
                     {
-                        rawCount++;
                         target = "tt:data";
                         posStart = origData.IndexOf("<" + target + ">", searchStart);
                         posEnd = origData.IndexOf("</" + target + ">", posStart + 1);
@@ -51,7 +49,6 @@ namespace TorviRix
                         raw = target == "OriginalData";
 
                         byte[] raw_tt_data = Convert.FromBase64String(origData.Substring(posStart + cutLength, posEnd - (posStart + cutLength)));
-                        int len = raw_tt_data.Length;
                         int oldLen = 0;
 
                         if (metaConfig == null)
@@ -60,12 +57,12 @@ namespace TorviRix
                         }
                         else
                         {
-                            oldLen = (int)metaConfig.Length;
-                            Array.Resize(ref metaConfig, (int)metaConfig.Length + (raw_tt_data.Length - endLength));
+                            oldLen = metaConfig.Length;
+                            Array.Resize(ref metaConfig, metaConfig.Length + (raw_tt_data.Length - endLength));
                         }
 
 
-                        Buffer.BlockCopy(raw_tt_data, endLength, metaConfig, (int)oldLen, (int)(raw_tt_data.Length - endLength));
+                        Buffer.BlockCopy(raw_tt_data, endLength, metaConfig, oldLen, raw_tt_data.Length - endLength);
                     }
                     else
                         if (metaConfig == null)
@@ -95,7 +92,6 @@ namespace TorviRix
                 ushort lengthData = System.BitConverter.ToUInt16(vcaConfig, 8 + messageLength + 2);
                 ushort actualLength = (ushort)(((lengthData & 0xff) << 8) | ((lengthData & 0xff00) >> 8));
                 actualLength -= 1;
-                byte[] lBytes = System.BitConverter.GetBytes(actualLength);
 
                 byte[] configPart = new byte[actualLength];
                 Array.ConstrainedCopy(vcaConfig, 8 + messageLength + 2 + 2 + 1, configPart, 0, actualLength);
