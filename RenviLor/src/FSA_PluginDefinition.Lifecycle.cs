@@ -31,12 +31,12 @@ namespace RenviLor
                 _settingsPanelPlugins.Add(new RenviLorSettingsPanelPlugin());
                 // Relies on the settings panel having been added just above; index 0 would throw
                 // if that order changed.
-                _searchAgendPlugins.Add(new SearchAgent.FSA_SearchAgentPlugin(_settingsPanelPlugins[0]));
+                _searchAgentPlugins.Add(new SearchAgent.FSA_SearchAgentPlugin(_settingsPanelPlugins[0]));
             }
         }
 
         /// <summary>
-        /// Overrideable method for perforiming closing operations for plugin
+        /// Overridable method for performing closing operations for plugin
         /// </summary>
         public override void Close()
         {
@@ -45,7 +45,7 @@ namespace RenviLor
             // Both collections are cleared before base.Close so the platform sees no plug-ins once
             // the plug-in closes.
             _settingsPanelPlugins.Clear();
-            _searchAgendPlugins.Clear();
+            _searchAgentPlugins.Clear();
 
             base.Close();
         }

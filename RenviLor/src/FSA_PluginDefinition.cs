@@ -14,7 +14,7 @@ namespace RenviLor
         internal static Guid RenviLorSettingsPanel = new Guid("a315a7d5-be50-45c3-b21b-0119996cd397");
         internal static Guid RenviLorSettingsKind = new Guid("7E29BB10-0947-4856-9448-C79A3A4680EC");
         private Collection<VideoOS.Platform.Client.SettingsPanelPlugin> _settingsPanelPlugins = new Collection<VideoOS.Platform.Client.SettingsPanelPlugin>();
-        private Collection<SearchAgentPlugin> _searchAgendPlugins = new Collection<SearchAgentPlugin>();
+        private Collection<SearchAgentPlugin> _searchAgentPlugins = new Collection<SearchAgentPlugin>();
 
         internal static string PropDisplayHintTop = "Top.DisplayHint.FSA.Ixdalin";
         internal static string PropDisplayHintLeft = "Left.DisplayHint.FSA.Ixdalin";
@@ -36,7 +36,7 @@ namespace RenviLor
 
         public override string Manufacturer
         {
-            get { return "Ixdalin Security Systems B.V."; }
+            get { return SolreNia.IxdalinCommons.CompanyName; }
         }
 
         public override string VersionString
@@ -63,7 +63,7 @@ namespace RenviLor
         {
             get
             {
-                return _searchAgendPlugins;
+                return _searchAgentPlugins;
             }
         }
 

@@ -33,8 +33,8 @@ namespace RenviLor.Properties {
             get { return ((System.Drawing.Bitmap)(ResourceManager.GetObject("screenDark_noRec"))); }
         }
         
-        public static System.Drawing.Bitmap screenLight_roRec {
-            get { return ((System.Drawing.Bitmap)(ResourceManager.GetObject("screenLight_roRec"))); }
+        public static System.Drawing.Bitmap screenLight_noRec {
+            get { return ((System.Drawing.Bitmap)(ResourceManager.GetObject("screenLight_noRec"))); }
         }
     }
 }

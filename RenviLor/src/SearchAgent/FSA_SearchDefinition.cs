@@ -40,7 +40,7 @@ namespace RenviLor.SearchAgent
 
         private Guid _myCurrentGuid = Guid.Empty;
         private Guid _activeSessionId = Guid.Empty;
-        private const string _athenticationTockenMessageId = "Ixdalin.FSA.AuthenticationToken";
+        private const string _authenticationTokenMessageId = "Ixdalin.FSA.AuthenticationToken";
         private bool _searchIsOngoing = false;
         internal static int InstanceCount { get; private set; }
         public DateTime UpdateTime { get; private set; }
@@ -99,14 +99,12 @@ namespace RenviLor.SearchAgent
             // kill processes if they seem to exist
             foreach (Process fssProc in Process.GetProcessesByName("fss"))
             {
-                int procId = fssProc.Id;
-                KillProcessAndChildren(procId);
+                KillProcessAndChildren(fssProc.Id);
             }
 
             foreach (Process vcdssProc in Process.GetProcessesByName("vcdssms"))
             {
-                int procId = vcdssProc.Id;
-                KillProcessAndChildren(procId);
+                KillProcessAndChildren(vcdssProc.Id);
             }
          
             _vcdssProcessInfo = new ProcessStartInfo();
@@ -314,7 +312,7 @@ namespace RenviLor.SearchAgent
                         }
                         else
                         {
-                            UpdateListOfActivateCameras(true);
+                            UpdateListOfActiveCameras(true);
                             UpdateInlineFilter();
                         }
                     }
@@ -325,7 +323,7 @@ namespace RenviLor.SearchAgent
                         if (e.SearchFilter.GetType() == typeof(FSA_SearchFilter_Rule) || e.SearchFilter.GetType() == typeof(FSA_SearchFilter_IVA))
                         {
                             CancelCurrentSearch();
-                            UpdateListOfActivateCameras();
+                            UpdateListOfActiveCameras();
                         }
                     }
                     break;
@@ -333,7 +331,7 @@ namespace RenviLor.SearchAgent
                 case SearchCriteriaChangeType.ScopeChanged:
                     {
                         CancelCurrentSearch();
-                        UpdateListOfActivateCameras();
+                        UpdateListOfActiveCameras();
                         // The inline control reads and resets this flag when the filter updates.
                         if (SearchCriteria.GetFilterValues(IVASearchFilter).FirstOrDefault() is FilterValue_IVA scopeFilter)
                             scopeFilter.ScopeChanged = true;
@@ -355,7 +353,7 @@ namespace RenviLor.SearchAgent
                                 }
                             }
 
-                            UpdateListOfActivateCameras(true);
+                            UpdateListOfActiveCameras(true);
                         }
                         else
                         {
@@ -410,7 +408,7 @@ namespace RenviLor.SearchAgent
             }
         }
 
-        private void UpdateListOfActivateCameras(bool forceKeepCameras = false)
+        private void UpdateListOfActiveCameras(bool forceKeepCameras = false)
         {
             try
             {
@@ -419,7 +417,7 @@ namespace RenviLor.SearchAgent
                 {
                     return;
                 }
-                Dictionary<Item, SearchToupleContainer> cameras = ivaFilter.AvailableCameras;
+                Dictionary<Item, SearchTupleContainer> cameras = ivaFilter.AvailableCameras;
 
                 // This throws if Items is not a List<Item>. The empty catch then ends the update
                 // silently.
@@ -428,26 +426,25 @@ namespace RenviLor.SearchAgent
                 // foreach scope-camera: check if exist in cameras
                 foreach (Item item in camListFromScope)
                 {
-                    // contained is true when the camera is NOT yet in the filter. Cameras are
-                    // matched by their FQID string, not by reference.
-                    bool contained = true;
+                    // Cameras are matched by their FQID string, not by reference.
+                    bool isNew = true;
                     foreach (Item camera in cameras.Keys)
                     {
                         if (camera.FQID.ToString() == item.FQID.ToString())
                         {
-                            contained = false;
+                            isNew = false;
                             break;
                         }
                     }
 
-                    // if contained -> add with default value d#0
-                    if (contained)
+                    // if new -> add with default value d#0
+                    if (isNew)
                     {
                         TorviRix.Loging.SendLog(false, "Checking Associated Prop for GUID  A831B969-6940-4488-B10C-D12026B44CF8 on " + item, ref FSA_PluginDefinition.LogFile, "SearchDefinition");
                         // The GUID names the associated-property set that holds the EnableFS flag.
                         // The camera is still added when the flag is missing or false, but with
                         // isFound false.
-                        AssociatedProperties associatedProperties = VideoOS.Platform.Configuration.Instance.GetAssociatedProperties(item,new Guid("A831B969-6940-4488-B10C-D12026B44CF8"));
+                        AssociatedProperties associatedProperties = VideoOS.Platform.Configuration.Instance.GetAssociatedProperties(item,SolreNia.IxdalinCommons.AdminTabPluginTabPlugin);
 
                         bool isEnabled = false;
                         bool isFound = false;
@@ -460,16 +457,16 @@ namespace RenviLor.SearchAgent
                                 if (isEnabled)
                                 {
                                     TorviRix.Loging.SendLog(false, "  - has EnableFS Key is enabled", ref FSA_PluginDefinition.LogFile, "SearchDefinition");
-                                    foreach (Item item1 in item.GetRelated())
+                                    foreach (Item relatedItem in item.GetRelated())
                                     {
-                                        if (item1.FQID.Kind == Kind.Metadata)
+                                        if (relatedItem.FQID.Kind == Kind.Metadata)
                                         {
                                             TorviRix.Loging.SendLog(false, "  - has EnableFS Key is enabled and has Metadata", ref FSA_PluginDefinition.LogFile, "SearchDefinition");
                                             isFound = true;
                                             // The last related metadata item wins. It is stored in
                                             // serialized form and deserialized when a search
                                             // starts.
-                                            associatedMetadataItem = item1.Serialize();
+                                            associatedMetadataItem = relatedItem.Serialize();
                                         }
                                     }
 
@@ -489,7 +486,7 @@ namespace RenviLor.SearchAgent
                             TorviRix.Loging.SendLog(false, "  - has EnableFS Key FALSE", ref FSA_PluginDefinition.LogFile, "SearchDefinition");
                         }
 
-                        cameras.Add(item, new SearchToupleContainer(new SearchHandlerConfig(new CancellationToken()), new SearchHandlerIVA(new CancellationToken()), isFound, associatedMetadataItem));
+                        cameras.Add(item, new SearchTupleContainer(new SearchHandlerConfig(new CancellationToken()), new SearchHandlerIVA(new CancellationToken()), isFound, associatedMetadataItem));
                     }
                 }
 
@@ -516,7 +513,7 @@ namespace RenviLor.SearchAgent
                         deleteList.Add(camera);
                 }
 
-                // remove all items from delte list
+                // remove all items from delete list
                 foreach (Item delCam in deleteList)
                 {
                     cameras.Remove(delCam);
@@ -620,14 +617,12 @@ namespace RenviLor.SearchAgent
                 DateTime end = res.endTime.ToUniversalTime();
 
                 // ruleId is 1-based and the Ruleset keys are 0-based, so ruleId 3 looks up key 2.
-                // Convert.ToByte throws OverflowException for ruleId 0 or above 256. The check
-                // that follows is always true for a byte.
+                // Convert.ToByte throws OverflowException for ruleId 0 or above 256.
                 byte i = Convert.ToByte(res.ruleId - 1);
                 string strTypeName = "unknown";
 
-                if (i >= 0)
-                    if (RulesetIn.ContainsKey(i))
-                        strTypeName = RulesetIn[i].TypeName;
+                if (RulesetIn.ContainsKey(i))
+                    strTypeName = RulesetIn[i].TypeName;
 
                 string title = "#" + res.ruleId + " - " + res.ruleName + " | " +strTypeName;
 
@@ -707,10 +702,10 @@ namespace RenviLor.SearchAgent
             }
         }
 
-        private void OnFSSError(string arg1, string arg2)
+        private void OnFSSError(string message, string prefix)
         {
-            FireErrorOccurredEvent(_activeSessionId, new CustomSearchError(arg2 + " " + arg1));
-            TorviRix.Loging.SendLog(true, arg2 + " " + arg1, ref FSA_PluginDefinition.LogFile, "SearchDefinition");
+            FireErrorOccurredEvent(_activeSessionId, new CustomSearchError(prefix + " " + message));
+            TorviRix.Loging.SendLog(true, prefix + " " + message, ref FSA_PluginDefinition.LogFile, "SearchDefinition");
             CancelCurrentSearch();
         }
 
@@ -951,9 +946,9 @@ namespace RenviLor.SearchAgent
             }
         }
 
-        private void ExecuteSearch(FilterValue_IVA ivaFilter, FilterValue_Rule selecionFilter)
+        private void ExecuteSearch(FilterValue_IVA ivaFilter, FilterValue_Rule selectionFilter)
         {
-            selecionFilter?.ClearRuleFilter();
+            selectionFilter?.ClearRuleFilter();
 
             int cnt = 0;
             // the larger the delay time the smaller the CPU load but the more the result list can be ordered
@@ -988,9 +983,9 @@ namespace RenviLor.SearchAgent
             _vcdssProcess.StandardInput.WriteLine(this._myCurrentGuid.ToString() + ":" + Guid.NewGuid().ToString());
 
             // refine filter
-            if (selecionFilter?.AvailableRules?.Count > 0)
+            if (selectionFilter?.AvailableRules?.Count > 0)
             {
-                selecionFilter.FireAvailableRules();
+                selectionFilter.FireAvailableRules();
             }
         }
 

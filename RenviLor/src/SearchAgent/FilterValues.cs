@@ -29,7 +29,7 @@ namespace RenviLor.SearchAgent
             }
         }
 
-        public Dictionary<Item, SearchToupleContainer> AvailableCameras { get; } = new Dictionary<Item, SearchToupleContainer>();
+        public Dictionary<Item, SearchTupleContainer> AvailableCameras { get; } = new Dictionary<Item, SearchTupleContainer>();
         public StatusContainer.StatusContainer StatusContainer { get; set; } = new StatusContainer.StatusContainer();
         public byte[] SingleConfig { get; set; }
         public bool? UseSingleConfig { get; set; } = false;

@@ -9,9 +9,9 @@ namespace RenviLor.SearchAgent
     /// <summary>
     /// A camera of the filter with its configuration search and its IVA search.
     /// </summary>
-    public class SearchToupleContainer
+    public class SearchTupleContainer
     {
-        public SearchToupleContainer(SearchHandlerConfig configSearch, SearchHandlerIVA ivaSearch, bool isEnabled, string metaItem)
+        public SearchTupleContainer(SearchHandlerConfig configSearch, SearchHandlerIVA ivaSearch, bool isEnabled, string metaItem)
         {
             ConfigSearch = configSearch;
             IvaSearch = ivaSearch;

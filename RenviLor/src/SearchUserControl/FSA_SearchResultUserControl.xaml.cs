@@ -48,21 +48,21 @@ namespace RenviLor.SearchUserControl
         public override void Init(SearchResultData searchResultData)
         {
             // Assumes every result passed here is a IxdalinFSAResultData; any other type makes
-            // bfsaRes null and the next member access throws.
-            var bfsaRes = searchResultData as IxdalinFSAResultData;
+            // fsaResult null and the next member access throws.
+            var fsaResult = searchResultData as IxdalinFSAResultData;
 
             // Retrieve image for selected result
             const ThumbnailQueue.ThumbnailGetStrategy strategy = ThumbnailQueue.ThumbnailGetStrategy.ExactHigher;
             // Requested thumbnail size in pixels; with ExactHigher the queue may return a larger
             // image, which the Uniform stretch scales down.
             Size sizeRequested = new Size(200, 200);
-            ThumbnailQueue.Instance.Enqueue(bfsaRes.Item, bfsaRes.TriggerTime, strategy, sizeRequested,
+            ThumbnailQueue.Instance.Enqueue(fsaResult.Item, fsaResult.TriggerTime, strategy, sizeRequested,
                 OnThumbnailData);
 
             // Set the result icon
-            Icon = LoadBitmapImageResource(bfsaRes.RType);
+            Icon = LoadBitmapImageResource(fsaResult.RType);
 
-            Type = bfsaRes.RType;
+            Type = fsaResult.RType;
             // The properties are plain auto-properties, so the bindings only refresh on these
             // explicit notifications.
             OnPropertyChanged("Type");

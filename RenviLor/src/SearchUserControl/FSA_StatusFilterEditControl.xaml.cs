@@ -28,11 +28,11 @@ namespace RenviLor.SearchUserControl
 
             // Status updates are subscribed only when the filter value is a FilterValue_Status;
             // otherwise the label stays empty.
-            var viva = FilterValue as FilterValue_Status;
+            var statusValue = FilterValue as FilterValue_Status;
 
-            if (viva != null)
+            if (statusValue != null)
             {
-                viva.StatusChanged += OnStatusChanged;
+                statusValue.StatusChanged += OnStatusChanged;
             }
         }
 

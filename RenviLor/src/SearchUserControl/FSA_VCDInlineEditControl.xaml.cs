@@ -15,7 +15,7 @@ namespace RenviLor.SearchUserControl
     public partial class FSA_VCDInlineEditControl : SearchFilterEditControl
     {
         private WpfSearchConfigWindow _wpfSearchConfigWindow;
-        private WpfProgressWindow _wpfProgressgWindow;
+        private WpfProgressWindow _wpfProgressWindow;
         public StatusPopup _statusPopup { get; private set; }
 
         private FilterValue_IVA.ERulesetScope RulesetScope { get; set; }
@@ -96,11 +96,10 @@ namespace RenviLor.SearchUserControl
                 // device-independent units, hence the divide by the DPI factor. For example at
                 // 150% scaling, a button at Y 1200 gives max((1200 - 855) / 1.5, 0) = 230.
                 double dpiFactor = PresentationSource.FromVisual(this).CompositionTarget.TransformToDevice.M11;
-                int offsetTop = 0;
                 Point myInlinePos = _bConfigure.PointToScreen(new Point());
                 // Places the window 570 units above the button, clamped to the top edge of the
                 // screen.
-                double initialTop = Math.Max((myInlinePos.Y - (570 + offsetTop) * dpiFactor) / dpiFactor, 0);
+                double initialTop = Math.Max((myInlinePos.Y - 570 * dpiFactor) / dpiFactor, 0);
                 double initialLeft = myInlinePos.X / dpiFactor;
 
                 _wpfSearchConfigWindow = new WpfSearchConfigWindow(new FSA_VCDSearchFilterEditControl(new FSAFilterConfiguration()), initialTop, initialLeft);
@@ -150,32 +149,32 @@ namespace RenviLor.SearchUserControl
         {
             // The status button toggles the progress window in the same way as the configure
             // button.
-            if (_wpfProgressgWindow == null)
+            if (_wpfProgressWindow == null)
             {
                 _statusPopup = new StatusPopup();
                 _statusPopup.CancelRequest += OnCancelRequest;
 
-                _wpfProgressgWindow = new WpfProgressWindow(_statusPopup);
-                _wpfProgressgWindow.Init((FilterValue as FilterValue_IVA).StatusContainer.ProgressLookup);
+                _wpfProgressWindow = new WpfProgressWindow(_statusPopup);
+                _wpfProgressWindow.Init((FilterValue as FilterValue_IVA).StatusContainer.ProgressLookup);
 
-                _wpfProgressgWindow.Closed += OnProgressWindowClosed;
+                _wpfProgressWindow.Closed += OnProgressWindowClosed;
 
                 // Position window
                 double dpiFactor = PresentationSource.FromVisual(this).CompositionTarget.TransformToDevice.M11;
                 Point loc = _bStatusInfo.PointToScreen(new Point());
                 // Opens the window just below the status button, converted to device-independent
                 // units.
-                _wpfProgressgWindow.Top = Math.Max((loc.Y + _bStatusInfo.Height) / dpiFactor, 0);
-                _wpfProgressgWindow.Left = loc.X / dpiFactor;
+                _wpfProgressWindow.Top = Math.Max((loc.Y + _bStatusInfo.Height) / dpiFactor, 0);
+                _wpfProgressWindow.Left = loc.X / dpiFactor;
 
-                _wpfProgressgWindow.Topmost = true;
-                _wpfProgressgWindow.Show();
+                _wpfProgressWindow.Topmost = true;
+                _wpfProgressWindow.Show();
             }
             else
             {
                 // Unsubscribes before closing so a closing popup cannot raise a further cancel.
                 _statusPopup.CancelRequest -= OnCancelRequest;
-                _wpfProgressgWindow.EditControlCloseEvent();
+                _wpfProgressWindow.EditControlCloseEvent();
             }
         }
 
@@ -212,8 +211,8 @@ namespace RenviLor.SearchUserControl
 
         private void OnProgressWindowClosed(object sender, EventArgs e)
         {
-            _wpfProgressgWindow.Closed -= OnProgressWindowClosed;
-            _wpfProgressgWindow = null;
+            _wpfProgressWindow.Closed -= OnProgressWindowClosed;
+            _wpfProgressWindow = null;
         }
 
         private void OnReloadSearch(Object sender, RoutedEventArgs e)

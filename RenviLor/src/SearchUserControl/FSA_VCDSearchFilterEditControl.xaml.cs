@@ -68,19 +68,19 @@ namespace RenviLor.SearchUserControl
             {
                 ExternalFilterValue.StatusContainer.ServiceStatus = StatusContainer.GENERAL_STATUS.ERROR;
             }
-            string sPreferedPluginVelvetFile = "";
-            string sBackupVelvetFile = "";
+            string sPreferredPluginStyleFile = "";
+            string sBackupStyleFile = "";
             if (ClientControl.Instance.Theme.ThemeType == ThemeType.Dark)
             {
-                sPreferedPluginVelvetFile = "vca_style_dark";
-                sBackupVelvetFile = "darkstyle.xml";
+                sPreferredPluginStyleFile = "vca_style_dark";
+                sBackupStyleFile = "darkstyle.xml";
             }
             else
             {
-                sPreferedPluginVelvetFile = "vca_style_light";
-                sBackupVelvetFile = "lightstyle.xml";
+                sPreferredPluginStyleFile = "vca_style_light";
+                sBackupStyleFile = "lightstyle.xml";
             }
-            _searchConfigControl = new SearchConfigControl(sPreferedPluginVelvetFile, sBackupVelvetFile);
+            _searchConfigControl = new SearchConfigControl(sPreferredPluginStyleFile, sBackupStyleFile);
             // A placeholder config makes the editor exist before the theme image and any stored
             // config are applied.
             _searchConfigControl.CreateVCAConfig(new byte[1]);
@@ -345,16 +345,16 @@ namespace RenviLor.SearchUserControl
             // set.
             foreach (CheckedCollectionItem itm in _lbCamera.Items)
             {
-                if (itm.ImplcitCheck)
+                if (itm.ImplicitCheck)
                 {
                     itm.IsChecked = false;
-                    itm.ImplcitCheck = false;
+                    itm.ImplicitCheck = false;
                     break;
                 }
             }
             if (!(_lbCamera.SelectedItem as CheckedCollectionItem).IsChecked)
             {
-                (_lbCamera.SelectedItem as CheckedCollectionItem).ImplcitCheck = true;
+                (_lbCamera.SelectedItem as CheckedCollectionItem).ImplicitCheck = true;
                 (_lbCamera.SelectedItem as CheckedCollectionItem).IsChecked = true;
             }
             if (ExternalFilterValue.AvailableCameras.ContainsKey(_lastItem))
@@ -384,7 +384,7 @@ namespace RenviLor.SearchUserControl
                     }
                     else
                     {
-                        _searchConfigControl.AddImageToVCA(Properties.Resources.screenLight_roRec);
+                        _searchConfigControl.AddImageToVCA(Properties.Resources.screenLight_noRec);
                     }
                 }
                 ExternalFilterValue.AvailableCameras[_lastItem].IsActive = true;
@@ -436,15 +436,15 @@ namespace RenviLor.SearchUserControl
             }
             // RetrieveVCAConfig fills the buffer through ref. The one-byte array is only a
             // starting value.
-            byte[] empty = new byte[1];
-            _searchConfigControl?.RetrieveVCAConfig(ref empty);
-            ExternalFilterValue.SingleConfig = empty;
+            byte[] singleConfig = new byte[1];
+            _searchConfigControl?.RetrieveVCAConfig(ref singleConfig);
+            ExternalFilterValue.SingleConfig = singleConfig;
             ExternalFilterValue.UseSingleConfig = _cbSingleConfig.IsChecked;
             ExternalFilterValue.Status = _btStartSearch.Content.ToString();
 
             // All queue flags are cleared first so that cameras not in the list end up unqueued.
             // Only the list's checked items are then set.
-            foreach (SearchToupleContainer ivaSearch in ExternalFilterValue.AvailableCameras.Values)
+            foreach (SearchTupleContainer ivaSearch in ExternalFilterValue.AvailableCameras.Values)
             {
                 ivaSearch.IvaSearch.InSearchQueue = false;
             }
@@ -604,7 +604,7 @@ namespace RenviLor.SearchUserControl
                                     }
                                     else
                                     {
-                                        ExternalFilterValue.AvailableCameras[itm.CamItem].ConfigSearch.Thumbnail = new Bitmap(Properties.Resources.screenLight_roRec);
+                                        ExternalFilterValue.AvailableCameras[itm.CamItem].ConfigSearch.Thumbnail = new Bitmap(Properties.Resources.screenLight_noRec);
                                     }
                                 }
                             }
@@ -864,7 +864,7 @@ namespace RenviLor.SearchUserControl
             /// True while the camera is checked only because it is shown in the editor, not because
             /// the user checked it.
             /// </summary>
-            public bool ImplcitCheck { get; set; }
+            public bool ImplicitCheck { get; set; }
             public bool IsEnabled
             {
                 get
@@ -912,11 +912,11 @@ namespace RenviLor.SearchUserControl
 
         private void _btMore_Click(object sender, RoutedEventArgs e)
         {
-            System.Windows.Controls.Button butt = sender as System.Windows.Controls.Button;
+            System.Windows.Controls.Button button = sender as System.Windows.Controls.Button;
             // The context menu is opened by hand at the button, because a left click does not open
             // it on its own.
-            System.Windows.Controls.ContextMenu cm = butt.ContextMenu;
-            cm.PlacementTarget = butt;
+            System.Windows.Controls.ContextMenu cm = button.ContextMenu;
+            cm.PlacementTarget = button;
             cm.IsOpen = true;
             e.Handled = true;
         }

@@ -34,7 +34,7 @@ namespace RenviLor.SearchUserControl
             {
                 _lbProgress.Visibility = Visibility.Collapsed;
                 _cancelAllButton.IsEnabled = false;
-                _lblHeader2.Content = "Configure a search to enable this Info window.";
+                _lblHeader.Content = "Configure a search to enable this Info window.";
             }
         }
 

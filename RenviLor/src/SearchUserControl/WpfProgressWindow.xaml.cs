@@ -12,7 +12,7 @@ namespace RenviLor.SearchUserControl
     /// </summary>
     public partial class WpfProgressWindow
     {
-        private StatusPopup _fSA_Progress;
+        private StatusPopup _statusPopup;
 
         public WpfProgressWindow(StatusPopup child)
         {
@@ -27,12 +27,12 @@ namespace RenviLor.SearchUserControl
             // Called to load the InitializeComponent here:
             InitializeComponent();
 
-            _fSA_Progress = child;
+            _statusPopup = child;
             // The popup's close request closes this window; the subscription is removed again in
             // EditControlCloseEvent, or when the window closes.
-            _fSA_Progress.CloseEvent += EditControlCloseEvent;
+            _statusPopup.CloseEvent += EditControlCloseEvent;
 
-            _mainPanel.Children.Add(_fSA_Progress);
+            _mainPanel.Children.Add(_statusPopup);
         }
 
         /// <summary>
@@ -40,7 +40,7 @@ namespace RenviLor.SearchUserControl
         /// </summary>
         public void EditControlCloseEvent()
         {
-            _fSA_Progress.CloseEvent -= EditControlCloseEvent;
+            _statusPopup.CloseEvent -= EditControlCloseEvent;
             // Closing is queued on the dispatcher because this can be called from a non-UI thread
             // via the popup's BeginInvoke.
             Application.Current
@@ -49,7 +49,7 @@ namespace RenviLor.SearchUserControl
 
         public void Init(Dictionary<string, ProgressContainer> progressLookup)
         {
-            _fSA_Progress.Init(progressLookup);
+            _statusPopup.Init(progressLookup);
         }
 
         /// <summary>
@@ -59,8 +59,8 @@ namespace RenviLor.SearchUserControl
         {
             base.OnClosing(e);
             // A window closed directly no longer follows the popup's close request.
-            _fSA_Progress.CloseEvent -= EditControlCloseEvent;
-            _fSA_Progress = null;
+            _statusPopup.CloseEvent -= EditControlCloseEvent;
+            _statusPopup = null;
 
         }
 
